@@ -1,0 +1,25 @@
+// Stand-in for WMI (System.Management), which this machine lacks; see ManagementObjectSearcher.
+
+using System.Collections;
+using System.Collections.Generic;
+
+namespace System.Management
+{
+    /// <summary>
+    /// The objects that answer a query.
+    /// </summary>
+    public class ManagementObjectCollection : IEnumerable
+    {
+        private readonly List<ManagementObject> objects;
+
+        internal ManagementObjectCollection(List<ManagementObject> objects)
+        {
+            this.objects = objects;
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            return objects.GetEnumerator();
+        }
+    }
+}
