@@ -176,7 +176,7 @@ namespace BraroTec.ProcessingService.Common.IO
             Uri fileUri = new Uri(fullPath);
 
             var relativeUri = basePathUri.MakeRelativeUri(fileUri);
-            return relativeUri.ToString().Replace("/", "\\");
+            return Uri.UnescapeDataString(relativeUri.ToString()).Replace("/", "\\");
         }
 
         public static IEnumerable<string> GetSubDirectories(string dir, int maxLevel)
