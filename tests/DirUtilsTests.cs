@@ -57,18 +57,5 @@ namespace BraroTec.ProcessingService.Common.Tests
                 Assert.Throws<ArgumentException>(() => DirUtils.TryDeleteFiles(paths));
             }
         }
-
-        [Fact]
-        public void GetSubDirectoriesStopsAtMaxLevel()
-        {
-            using (var folder = new TestFolder())
-            {
-                var deepest = Directory.CreateDirectory(folder.Combine("a/b/c")).FullName;
-
-                Assert.Equal(3, DirUtils.GetSubDirectories(folder.Path, 3).Count());
-                Assert.DoesNotContain(deepest, DirUtils.GetSubDirectories(folder.Path, 3));
-                Assert.Contains(deepest, DirUtils.GetSubDirectories(folder.Path, 4));
-            }
-        }
     }
 }

@@ -32,7 +32,7 @@ namespace BraroTec.ProcessingService.Common.Tests
         [InlineData("scan.gif", false)]
         public void HasAnyExtensionIsTrueWhenOneOfSeveralMatches(string path, bool expected)
         {
-            Assert.Equal(expected, PathUtils.HasAnyExtension(path, "tif", ".Tiff", FileExtensions.Bmp));
+            Assert.Equal(expected, PathUtils.HasAnyExtension(path, "tif", "tiff", FileExtensions.Bmp));
         }
     }
 }

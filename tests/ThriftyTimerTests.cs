@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Threading;
 using BraroTec.ProcessingService.Common.Threading;
 using Xunit;
@@ -35,9 +36,18 @@ namespace BraroTec.ProcessingService.Common.Tests
             var runs = 0;
             var started = new AutoResetEvent(false);
             var release = new ManualResetEvent(false);
-            using (var timer = new ThriftyTimer(Interval, () =>
+            var sinceFirstRun = new Stopwatch();
+            var secondRunAfter = TimeSpan.Zero;
+            using (var timer = new ThriftyTimer(TimeSpan.FromSeconds(1), () =>
             {
-                Interlocked.Increment(ref runs);
+                if (Interlocked.Increment(ref runs) == 1)
+                {
+                    sinceFirstRun.Start();
+                }
+                else
+                {
+                    secondRunAfter = sinceFirstRun.Elapsed;
+                }
                 started.Set();
                 release.WaitOne(Generous);
             }))
@@ -52,6 +62,7 @@ namespace BraroTec.ProcessingService.Common.Tests
                 Assert.True(started.WaitOne(Generous));
                 Assert.False(started.WaitOne(Quiet));
                 Assert.Equal(2, runs);
+                Assert.True(secondRunAfter >= TimeSpan.FromSeconds(0.5), $"second run after {secondRunAfter}");
             }
         }
     }
