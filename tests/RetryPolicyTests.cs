@@ -99,22 +99,6 @@ namespace BraroTec.ProcessingService.Common.Tests
         }
 
         [Fact]
-        public void FallbacksReturnFalseOrHandlerValueOnFinalFailure()
-        {
-            var policy = NoWaitPolicy(2);
-            Action fail = () => throw new IOException();
-            Func<Disposable> factory = () => new Disposable();
-
-            Assert.False(policy.TryExecute(fail, e => { }));
-            Assert.False(policy.TryExecute(fail, (e, log) => Assert.Same(logger, log)));
-            Assert.Equal(-1, policy.TryGet<int>(() => throw new IOException(), e => -1));
-            Assert.Equal(-2, policy.TryGet<int>(() => throw new IOException(), (e, log) => -2));
-            Assert.False(policy.TryExecuteAndDispose(factory, d => fail(), e => { }));
-            Assert.False(policy.TryExecuteAndDispose(factory, d => fail(), (e, log) => { }));
-            Assert.Equal(-3, policy.TryGetAndDispose<Disposable, int>(factory, d => throw new IOException(), e => -3));
-        }
-
-        [Fact]
         public void DisposableRetriesUseAndDisposeANewOneEachAttempt()
         {
             var policy = NoWaitPolicy(3);
@@ -184,27 +168,28 @@ namespace BraroTec.ProcessingService.Common.Tests
         };
 
         /// <summary>
-        /// Runs attempt through one fallback loop; the handler's exception goes to handled.
+        /// Runs attempt through one fallback loop; the handler's exception goes to handled, and a
+        /// handler that takes a logger must get the policy's.
         /// </summary>
-        private static object RunFallback(string loop, RetryPolicyBase policy, Func<int> attempt, List<Exception> handled)
+        private object RunFallback(string loop, RetryPolicyBase policy, Func<int> attempt, List<Exception> handled)
         {
             Func<Disposable> factory = () => new Disposable();
             Action run = () => attempt();
             switch (loop)
             {
                 case "TryExecute": return policy.TryExecute(run, e => handled.Add(e));
-                case "TryExecuteWithLogger": return policy.TryExecute(run, (e, log) => handled.Add(e));
+                case "TryExecuteWithLogger": return policy.TryExecute(run, (e, log) => handled.Add(log == logger ? e : null));
                 case "TryGet": return policy.TryGet(attempt, e => { handled.Add(e); return -1; });
-                case "TryGetWithLogger": return policy.TryGet(attempt, (e, log) => { handled.Add(e); return -1; });
+                case "TryGetWithLogger": return policy.TryGet(attempt, (e, log) => { handled.Add(log == logger ? e : null); return -1; });
                 case "TryExecuteAndDispose": return policy.TryExecuteAndDispose(factory, d => run(), e => handled.Add(e));
-                case "TryExecuteAndDisposeWithLogger": return policy.TryExecuteAndDispose(factory, d => run(), (e, log) => handled.Add(e));
+                case "TryExecuteAndDisposeWithLogger": return policy.TryExecuteAndDispose(factory, d => run(), (e, log) => handled.Add(log == logger ? e : null));
                 default: return policy.TryGetAndDispose(factory, d => attempt(), e => { handled.Add(e); return -1; });
             }
         }
 
         [Theory]
         [MemberData(nameof(Fallbacks))]
-        public void FallbackHandlerGetsOnlyTheFinalException(string loop)
+        public void FallbackReturnsFalseOrHandlerValueGivenOnlyTheFinalException(string loop)
         {
             var handled = new List<Exception>();
 
