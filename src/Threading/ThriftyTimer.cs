@@ -20,7 +20,7 @@ namespace BraroTec.ProcessingService.Common.Threading
             this.Interval = tickInterval;
             this.timerAction = timerCallback;
 
-            timer = new Timer(TimerTick, null, TimeSpan.Zero, Timeout.InfiniteTimeSpan);
+            timer = new Timer(TimerTick, null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
         }
 
         ~ThriftyTimer()
