@@ -22,6 +22,7 @@ namespace BraroTec.ProcessingService.Common.Tests
         {
             var monitor = new MultiMonitor();
             Assert.True(StartWaiting(monitor).Join(Generous));
+            Assert.True(StartWaiting(monitor).Join(Generous));
 
             monitor.Enter();
             var waiting = StartWaiting(monitor);

@@ -6,7 +6,7 @@ namespace BraroTec.ProcessingService.Common.Threading
     public class MultiMonitor
     {
         private readonly object l = new object();
-        private readonly EventWaitHandle ewh = new EventWaitHandle(true, EventResetMode.AutoReset);
+        private readonly EventWaitHandle ewh = new EventWaitHandle(true, EventResetMode.ManualReset);
         private Int32 number;
 
         public void Enter()
