@@ -153,12 +153,14 @@ namespace BraroTec.ProcessingService.Common.IO
             var dirStructure = path.Split(Path.DirectorySeparatorChar);
             var aggregatedPath = new string[dirStructure.Length];
             dirStructure.CopyTo(aggregatedPath, 0);
+            // A share path (\\server\share\...) starts with the share itself, not with its leading empty segments.
+            var rootLength = Path.GetPathRoot(path).TrimEnd(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar).Length;
 
-            for (var i = 0; i < dirStructure.Length; i++)
+            for (var i = rootLength - 1; i < dirStructure.Length; i++)
             {
-                if (i == 0)
+                if (i == rootLength - 1)
                 {
-                    aggregatedPath[i] = dirStructure[i] + Path.DirectorySeparatorChar;
+                    aggregatedPath[i] = string.Join(Path.DirectorySeparatorChar.ToString(), dirStructure, 0, rootLength) + Path.DirectorySeparatorChar;
                 }
                 else
                 {
