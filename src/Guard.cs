@@ -41,7 +41,7 @@ namespace BraroTec.ProcessingService.Common
         {
             if (interval <= TimeSpan.Zero)
             {
-                throw new ArgumentNullException(parameterName, "Time span must be greater than zero.");
+                throw new ArgumentOutOfRangeException(parameterName, "Time span must be greater than zero.");
             }
         }
 
@@ -49,7 +49,7 @@ namespace BraroTec.ProcessingService.Common
         {
             if (parameter <= 0)
             {
-                throw new ArgumentNullException(parameterName, $"{parameter} must be greater than zero.");
+                throw new ArgumentOutOfRangeException(parameterName, $"{parameter} must be greater than zero.");
             }
         }
 

@@ -12,8 +12,8 @@ namespace BraroTec.ProcessingService.Common.Tests
             Assert.Equal("path", Assert.Throws<ArgumentException>(() => Guard.ValidatePath("", "path")).ParamName);
             Assert.Equal("fileExtension", Assert.Throws<ArgumentException>(() => Guard.ValidateFileExtension(null)).ParamName);
             Assert.Equal("obj", Assert.Throws<ArgumentNullException>(() => Guard.CheckForNull(null, "obj")).ParamName);
-            Assert.Throws<ArgumentNullException>(() => Guard.CheckGreaterThanZero(TimeSpan.Zero, "interval"));
-            Assert.Throws<ArgumentNullException>(() => Guard.CheckGreaterThanZero(-1, "count"));
+            Assert.Throws<ArgumentOutOfRangeException>(() => Guard.CheckGreaterThanZero(TimeSpan.Zero, "interval"));
+            Assert.Throws<ArgumentOutOfRangeException>(() => Guard.CheckGreaterThanZero(-1, "count"));
             Assert.Throws<ArgumentException>(() => Guard.CheckNotEmtpy("", "name"));
 
             Guard.ValidatePath("a.txt");
