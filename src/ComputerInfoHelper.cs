@@ -12,19 +12,23 @@ namespace BraroTec.ProcessingService.Common
         public static double GetTotalRamSizeInKiloBytes()
         {
             var wql = new ObjectQuery("SELECT * FROM Win32_OperatingSystem");
-            var searcher = new ManagementObjectSearcher(wql);
-            var results = searcher.Get();
-
-            foreach (ManagementObject result in results)
+            using (var searcher = new ManagementObjectSearcher(wql))
+            using (var results = searcher.Get())
             {
-                var value = result?["TotalVisibleMemorySize"];
-
-                if (value != null)
+                foreach (ManagementObject result in results)
                 {
-                    if (value is UInt64 || value is Int32 || value is UInt32 ||
-                        value is Single || value is Double)
+                    using (result)
                     {
-                        return Convert.ToDouble(value);
+                        var value = result?["TotalVisibleMemorySize"];
+
+                        if (value != null)
+                        {
+                            if (value is UInt64 || value is Int32 || value is UInt32 ||
+                                value is Single || value is Double)
+                            {
+                                return Convert.ToDouble(value);
+                            }
+                        }
                     }
                 }
             }

@@ -7,7 +7,7 @@ namespace System.Management
     /// <summary>
     /// One WMI object: its properties by name.
     /// </summary>
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         private readonly IDictionary<string, object> properties;
 
@@ -23,6 +23,13 @@ namespace System.Management
                 properties.TryGetValue(propertyName, out var value);
                 return value;
             }
+        }
+
+        /// <summary>
+        /// The stand-in holds no WMI handle, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }

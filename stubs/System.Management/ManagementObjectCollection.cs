@@ -8,7 +8,7 @@ namespace System.Management
     /// <summary>
     /// The objects that answer a query.
     /// </summary>
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> objects;
 
@@ -20,6 +20,13 @@ namespace System.Management
         public IEnumerator GetEnumerator()
         {
             return objects.GetEnumerator();
+        }
+
+        /// <summary>
+        /// The stand-in holds no WMI handle, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }

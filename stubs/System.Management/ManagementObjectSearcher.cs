@@ -11,7 +11,7 @@ namespace System.Management
     /// <summary>
     /// Runs a WQL query against this machine.
     /// </summary>
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private const string MemInfoPath = "/proc/meminfo";
 
@@ -38,6 +38,13 @@ namespace System.Management
             }
 
             return new ManagementObjectCollection(objects);
+        }
+
+        /// <summary>
+        /// The stand-in holds no WMI handle, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         /// <summary>
