@@ -5,34 +5,34 @@ namespace BraroTec.ProcessingService.Common.Threading
 {
     public class MultiMonitor
     {
-        private readonly object l = new object();
-        private readonly EventWaitHandle ewh = new EventWaitHandle(true, EventResetMode.ManualReset);
-        private Int32 number;
+        private readonly object entriesLock = new object();
+        private readonly EventWaitHandle allExitedEvent = new EventWaitHandle(true, EventResetMode.ManualReset);
+        private Int32 enteredCount;
 
         public void Enter()
         {
-            lock (l)
+            lock (entriesLock)
             {
-                number++;
-                ewh.Reset();
+                enteredCount++;
+                allExitedEvent.Reset();
             }
         }
 
         public void Exit()
         {
-            lock (l)
+            lock (entriesLock)
             {
-                number--;
-                if (number <= 0)
+                enteredCount--;
+                if (enteredCount <= 0)
                 {
-                    ewh.Set();
+                    allExitedEvent.Set();
                 }
             }
         }
 
         public void Wait()
         {
-            ewh.WaitOne();
+            allExitedEvent.WaitOne();
         }
     }
 }
